@@ -1,0 +1,104 @@
+using System.Diagnostics;
+
+namespace Pulse.Frontol.Core;
+public sealed class AgentEngine(ApiClient api, Outbox outbox, IReceiptReader reader, TimeProvider? time = null)
+{
+    ApiClient client = api;
+    Outbox outbox = outbox;
+    IReceiptReader reader = reader;
+    readonly TimeProvider clock = time ?? TimeProvider.System;
+    public async Task<LocalStatus> Cycle(AgentConfiguration config, CancellationToken ct)
+    {
+        var started = Stopwatch.StartNew();
+        using var process = Process.GetCurrentProcess();
+        var cpuAtStart = process.TotalProcessorTime;
+        bool MappingReady(SourceStatus status) => reader.MappingVerified && status.MappingVerified || reader.PilotMappingSupported && status.PilotCollection;
+        LocalStatus Status(string status, string code) => new(status, clock.GetUtcNow(), outbox.LastRead, outbox.LastUpload, outbox.PendingCount, outbox.ArchivedCount, outbox.StoredBytes, code, started.ElapsedMilliseconds, Environment.WorkingSet, Math.Clamp((process.TotalProcessorTime - cpuAtStart).TotalMilliseconds / Math.Max(1, started.Elapsed.TotalMilliseconds) / Environment.ProcessorCount * 100, 0, 100));
+        if (config.Binding is not { } binding)
+        {
+            outbox.Suspend("binding_required");
+            return Status(AgentStates.RecoveryRequired, "binding_required");
+        }
+        try
+        {
+            var source = await client.Status(binding.AccessToken, ct);
+            ValidateOwned(source, binding);
+            if (source.Endpoint.Protocol != config.Endpoint.Protocol || source.Endpoint.Host != config.Endpoint.Host || source.Endpoint.Port != config.Endpoint.Port)
+                throw new AgentFault("identity_mismatch");
+            if (source.PairingState != "paired") throw new ApiFault(409, "recovery_required");
+            if (!Equals(source.Timezone, config.Timezone)) throw new AgentFault("timezone_mismatch");
+            if (!SameRegisters(source.Registers, config.Registers)) throw new AgentFault("register_mismatch");
+            if (!MappingReady(source))
+                throw new AgentFault("mapping_required");
+            await reader.ValidateProfile(ct);
+            if (source.RecoveryRequired is { Length: > 0 })
+                outbox.Suspend("recovery_required");
+            foreach (var o in source.PendingOccurrences ?? [])
+                outbox.Enqueue(binding, source, [new Receipt(o, null, o.RegisterCode)], [], "repair", clock.GetUtcNow(), true);
+            if (source.RecoveryStatus is not null)
+                outbox.Enqueue(binding, source, [], [], source.RecoveryStatus, clock.GetUtcNow());
+            if (outbox.Suspended is null && source.RecoveryComplete is not { Length: > 0 } && !source.Registers.Any(r => !r.BaselineComplete))
+            {
+                foreach (var register in source.Registers)
+                {
+                    var full = register.IncrementalFrom == register.EventId
+                        && register.PreviousEventId is null
+                        && register.DroppedReceiptCount is null;
+                    var emptyBaseline = full && register.EventId == 0
+                        && register.BaselinePurpose is "" or "scheduled_full" or "manual_full";
+                    if (!register.BaselineComplete || emptyBaseline)
+                        outbox.Enqueue(binding, source, [], [new(register.ExternalId, register.ExternalId, register.TrustedFirstEventId, register.EventId, register.AscendingFingerprint ?? "", register.DistinctEventCount ?? 0, register.EventIdSum ?? 0, register.CountAnchors ?? [], full ? "scheduled_full" : register.BaselinePurpose!)], "refresh", clock.GetUtcNow());
+                    var cursor = Wire.Deserialize<ScanCheckpoint>(register.Checkpoint) ?? new(register.Fingerprint, Guid.NewGuid(), register.DeviceCursor, false);
+                    ScanPage page;
+                    do
+                    {
+                        page = await reader.Read(register, cursor.Cursor, config.Timezone, ct);
+                        if (page.Receipts.Any(r => r.RegisterExternalId != register.ExternalId)) throw new AgentFault("identity_mismatch");
+                        EnqueuePage(binding, source, page.Receipts, "incremental", false, null, Wire.Serialize(new ScanCheckpoint(register.Fingerprint, cursor.ScanId, page.LastId, false)));
+                        cursor = new(register.Fingerprint, cursor.ScanId, page.LastId, false);
+                    } while (page.More);
+                    EnqueuePage(binding, source, [], "incremental", true, null, Wire.Serialize(new ScanCheckpoint(register.Fingerprint, cursor.ScanId, cursor.Cursor, true)));
+                }
+            }
+        }
+        catch (ApiFault f) when (f.Code is "duplicate_submit_id" or "bad_request") { outbox.Suspend("recovery_required"); }
+        var state = outbox.Suspended switch
+        {
+            "binding_required" or "identity_mismatch" or "timezone_mismatch" or "register_mismatch" or "payload_too_large"
+                or "invalid_response" or "key_unavailable" or "endpoint_not_secure" or "mapping_required" => AgentStates.RecoveryRequired,
+            not null => outbox.Suspended,
+            _ when await Drain(binding, ct) => !reader.MappingVerified && !reader.PilotMappingSupported ? AgentStates.RecoveryRequired : AgentStates.Connected,
+            _ => AgentStates.Buffering
+        };
+        return Status(state, state is AgentStates.Buffering or AgentStates.Connected ? null : state);
+    }
+    void EnqueuePage(Binding binding, SourceStatus source, Receipt[] receipts, string purpose, bool force, string? key, string? checkpoint)
+    {
+        try { outbox.Enqueue(binding, source, receipts, [], purpose, clock.GetUtcNow(), force, key, checkpoint); }
+        catch (AgentFault fault) when (fault.Code == "payload_too_large" && receipts.Length > 1)
+        {
+            var half = receipts.Length / 2;
+            EnqueuePage(binding, source, receipts[..half], purpose, force, key, Wire.Serialize(new ScanCheckpoint("retry_page", Guid.NewGuid(), 0, false)));
+            EnqueuePage(binding, source, receipts[half..], purpose, force, key, checkpoint);
+        }
+    }
+    async Task<bool> Drain(Binding binding, CancellationToken ct)
+    {
+        for (var sent = 0; sent < 5; sent++)
+        {
+            var queued = outbox.First(); if (queued is null) break;
+            try { outbox.Acknowledge(queued, await client.Upload(queued.Json, binding.AccessToken, ct), clock.GetUtcNow()); }
+            catch (HttpRequestException) { return false; }
+            catch (TaskCanceledException) when (!ct.IsCancellationRequested) { return false; }
+            catch (ApiFault f) when (f.Code is "scope_mismatch" or "recovery_required") { outbox.Archive(queued, f.Code); throw; }
+        }
+        return true;
+    }
+    static bool SameRegisters(RegisterStatus[] remote, Register[] local) => remote.Select(r => (r.ExternalId, r.Name)).Order().SequenceEqual(local.Select(r => (r.ExternalId, r.Name)).Order());
+    static void ValidateOwned(SourceStatus source, Binding binding)
+    {
+        if (source.ProtocolVersion != 1 || source.SourceId != binding.SourceId || source.InstallationId != binding.InstallationId || source.WriteEpoch != binding.WriteEpoch)
+            throw new AgentFault("identity_mismatch");
+        if (source.Registers is null || source.Registers.Length > 64) throw new AgentFault("invalid_response");
+    }
+}

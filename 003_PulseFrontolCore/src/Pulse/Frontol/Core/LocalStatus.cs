@@ -1,0 +1,3 @@
+namespace Pulse.Frontol.Core;
+public record LocalStatus(string State, DateTimeOffset LastSeen, DateTimeOffset? LastSuccessfulCollectionAt, DateTimeOffset? LastUploadedAt, int PendingBatches, int ArchivedBatches, long QueueBytes, string ErrorCode, long CycleMilliseconds, long WorkingSetBytes, double CpuPercent = 0, bool QueueStateKnown = true);
+public record ScanCheckpoint(string Fingerprint, Guid ScanId, long Cursor, bool Done);
