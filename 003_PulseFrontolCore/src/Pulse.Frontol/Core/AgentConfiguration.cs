@@ -73,7 +73,7 @@ public record AgentConfiguration(
     public void Validate()
     {
         Database.Validate();
-        using var _ = new ApiClient(Server);
+        using var __ = new ApiClient(Server);
         if (ConnectionCulture is not null)
         {
             try
