@@ -48,6 +48,8 @@ PRAGMA user_version=1;
     public Guid? RecoveryId { get { var v = Get("recovery_id"); return v is null ? null : Guid.Parse(v); } }
     public void NeedRecovery() { if (RecoveryId is null) Set("recovery_id", Guid.NewGuid().ToString()); }
     public void ClearRecovery() => Execute("DELETE FROM metadata WHERE key='recovery_id'");
+    public string? Suspended { get; private set; }
+    public void Suspend(string reason) => Suspended ??= reason;
     public void Bind(Binding binding)
     {
         var current = $"{binding.SourceId}:{binding.InstallationId}:{binding.WriteEpoch}";

@@ -19,46 +19,39 @@ public sealed class AgentEngine(ApiClient api, Outbox outbox, IReceiptReader rea
             outbox.Suspend("binding_required");
             return Status(AgentStates.RecoveryRequired, "binding_required");
         }
+        if (config.Paused) return Status("paused", "paused");
+        outbox.Bind(binding);
         try
         {
             var source = await client.Status(binding.AccessToken, ct);
             ValidateOwned(source, binding);
-            if (source.Endpoint.Protocol != config.Endpoint.Protocol || source.Endpoint.Host != config.Endpoint.Host || source.Endpoint.Port != config.Endpoint.Port)
-                throw new AgentFault("identity_mismatch");
-            if (source.PairingState != "paired") throw new ApiFault(409, "recovery_required");
-            if (!Equals(source.Timezone, config.Timezone)) throw new AgentFault("timezone_mismatch");
+            if (source.Status != "paired") throw new ApiFault("recovery_required", 409);
+            if (!Equals(source.Timezone, binding.Timezone)) throw new AgentFault("timezone_mismatch");
             if (!SameRegisters(source.Registers, config.Registers)) throw new AgentFault("register_mismatch");
             if (!MappingReady(source))
                 throw new AgentFault("mapping_required");
             await reader.ValidateProfile(ct);
-            if (source.RecoveryRequired is { Length: > 0 })
-                outbox.Suspend("recovery_required");
-            foreach (var o in source.PendingOccurrences ?? [])
-                outbox.Enqueue(binding, source, [new Receipt(o, null, o.RegisterCode)], [], "repair", clock.GetUtcNow(), true);
-            if (source.RecoveryStatus is not null)
-                outbox.Enqueue(binding, source, [], [], source.RecoveryStatus, clock.GetUtcNow());
-            if (outbox.Suspended is null && source.RecoveryComplete is not { Length: > 0 } && !source.Registers.Any(r => !r.BaselineComplete))
+            if (!source.SubscriptionActive) outbox.Suspend("subscription_required");
+            if (!source.CollectionAllowed) outbox.Suspend("access_paused");
+            outbox.ArchiveIncompatible(source.ScopeVersion, clock.GetUtcNow());
+            if (outbox.Suspended is null)
             {
                 foreach (var register in source.Registers)
                 {
-                    var full = register.IncrementalFrom == register.EventId
-                        && register.PreviousEventId is null
-                        && register.DroppedReceiptCount is null;
-                    var emptyBaseline = full && register.EventId == 0
-                        && register.BaselinePurpose is "" or "scheduled_full" or "manual_full";
-                    if (!register.BaselineComplete || emptyBaseline)
-                        outbox.Enqueue(binding, source, [], [new(register.ExternalId, register.ExternalId, register.TrustedFirstEventId, register.EventId, register.AscendingFingerprint ?? "", register.DistinctEventCount ?? 0, register.EventIdSum ?? 0, register.CountAnchors ?? [], full ? "scheduled_full" : register.BaselinePurpose!)], "refresh", clock.GetUtcNow());
-                    var cursor = Wire.Deserialize<ScanCheckpoint>(register.Checkpoint) ?? new(register.Fingerprint, Guid.NewGuid(), register.DeviceCursor, false);
+                    var fingerprint = Wire.Hash($"{register.ExternalId}|{register.BaselineId}|{register.CoverageStart:O}|{register.CoverageEnd:O}");
+                    var saved = outbox.Get("last_scan") is { } text ? Wire.Parse<ScanCheckpoint>(text) : null;
+                    var cursor = saved is { Done: false } && saved.Fingerprint == fingerprint ? saved : new(fingerprint, Guid.NewGuid(), 0, false);
                     ScanPage page;
                     do
                     {
-                        page = await reader.Read(register, cursor.Cursor, config.Timezone, ct);
+                        page = await reader.Read(register, cursor.Cursor, binding.Timezone, ct);
                         if (page.Receipts.Any(r => r.RegisterExternalId != register.ExternalId)) throw new AgentFault("identity_mismatch");
-                        EnqueuePage(binding, source, page.Receipts, "incremental", false, null, Wire.Serialize(new ScanCheckpoint(register.Fingerprint, cursor.ScanId, page.LastId, false)));
-                        cursor = new(register.Fingerprint, cursor.ScanId, page.LastId, false);
+                        EnqueuePage(binding, source, page.Receipts, "incremental", false, "last_scan", Wire.Serialize(new ScanCheckpoint(fingerprint, cursor.ScanId, page.LastId, false)));
+                        cursor = new(fingerprint, cursor.ScanId, page.LastId, false);
                     } while (page.More);
-                    EnqueuePage(binding, source, [], "incremental", true, null, Wire.Serialize(new ScanCheckpoint(register.Fingerprint, cursor.ScanId, cursor.Cursor, true)));
+                    outbox.Enqueue(binding, source, [], [new(register.ExternalId, register.BaselineId, cursor.ScanId, 0, 1, register.CoverageStart, register.CoverageEnd, true)], "incremental", clock.GetUtcNow(), true, "last_scan", Wire.Serialize(new ScanCheckpoint(fingerprint, cursor.ScanId, cursor.Cursor, true)));
                 }
+                outbox.Set("last_read", Wire.Serialize(clock.GetUtcNow()));
             }
         }
         catch (ApiFault f) when (f.Code is "duplicate_submit_id" or "bad_request") { outbox.Suspend("recovery_required"); }
@@ -70,6 +63,7 @@ public sealed class AgentEngine(ApiClient api, Outbox outbox, IReceiptReader rea
             _ when await Drain(binding, ct) => !reader.MappingVerified && !reader.PilotMappingSupported ? AgentStates.RecoveryRequired : AgentStates.Connected,
             _ => AgentStates.Buffering
         };
+        outbox.Cleanup(clock.GetUtcNow());
         return Status(state, state is AgentStates.Buffering or AgentStates.Connected ? null : state);
     }
     void EnqueuePage(Binding binding, SourceStatus source, Receipt[] receipts, string purpose, bool force, string? key, string? checkpoint)
@@ -92,6 +86,11 @@ public sealed class AgentEngine(ApiClient api, Outbox outbox, IReceiptReader rea
             catch (TaskCanceledException) when (!ct.IsCancellationRequested) { return false; }
             catch (ApiFault f) when (f.Code is "scope_mismatch" or "recovery_required") { outbox.Archive(queued, f.Code); throw; }
         }
+        var recovery = outbox.RecoveryId;
+        try { await client.Heartbeat(new(1, binding.InstallationId, binding.SourceId, binding.WriteEpoch, outbox.LastRead, outbox.PendingCount, recovery is not null, recovery, null), binding.AccessToken, ct); }
+        catch (HttpRequestException) { return false; }
+        catch (TaskCanceledException) when (!ct.IsCancellationRequested) { return false; }
+        if (recovery is not null) outbox.ClearRecovery();
         return true;
     }
     static bool SameRegisters(RegisterStatus[] remote, Register[] local) => remote.Select(r => (r.ExternalId, r.Name)).Order().SequenceEqual(local.Select(r => (r.ExternalId, r.Name)).Order());
