@@ -6,7 +6,7 @@
 # Prints the settings as `export NAME=value` lines: eval "$(bash stubs/start.sh)"
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
-run="$here/.run"; mkdir -p "$run"
+run=/var/tmp/pulse-frontol-stubs; mkdir -p "$run"
 timezone=${FRONTOL_TIMEZONE:-Europe/Moscow}
 relay_port=${FRONTOL_RELAY_PORT:-3051}
 pulse_port=${PULSE_PORT:-5443}
