@@ -40,6 +40,33 @@ public class AgentEngineTests
         Assert.Equal((119, 0), (held.GetProperty("applied").GetInt32(), held.GetProperty("duplicate").GetInt32()));
     }
 
+    // Records where each page read starts; fails the read it is told to, as a lost database connection would.
+    sealed class Interrupted(IReceiptReader reader, int failAt = 0) : IReceiptReader
+    {
+        public List<long> From { get; } = [];
+        public bool MappingVerified => reader.MappingVerified;
+        public Task<ScanPage> Read(RegisterStatus register, long afterId, string timezone, CancellationToken ct)
+        {
+            From.Add(afterId);
+            return From.Count == failAt ? throw new TimeoutException() : reader.Read(register, afterId, timezone, ct);
+        }
+    }
+
+    [Fact]
+    public async Task AnInterruptedScanResumesAtItsCheckpoint()
+    {
+        using var api = new ApiClient(Stands.Server);
+        var config = await Stands.Connect(api);
+        using var outbox = new Outbox(Stands.TemporaryPath("outbox.sqlite3"));
+        var frontol = new FrontolReader(config.Database, config.PilotMode, true);
+        var first = new Interrupted(frontol, failAt: 2);
+        await Assert.ThrowsAsync<TimeoutException>(() => Cycle(api, outbox, config, first));
+        var second = new Interrupted(frontol);
+        Assert.Equal("working", (await Cycle(api, outbox, config, second)).State);
+        Assert.Equal([0, 194], first.From);
+        Assert.Equal([194, 0], second.From);
+    }
+
     [Fact]
     public async Task PausedCycleReadsAsksAndUploadsNothing()
     {
@@ -54,23 +81,16 @@ public class AgentEngineTests
     }
 
     [Fact]
-    public async Task RegistersThatDifferFromTheServersAreRefused()
+    public async Task CycleRefusesOtherRegistersAndAMappingNotAllowed()
     {
         using var api = new ApiClient(Stands.Server);
         var config = await Stands.Connect(api);
         using var outbox = new Outbox(Stands.TemporaryPath("outbox.sqlite3"));
         var fault = await Assert.ThrowsAsync<AgentFault>(() => Cycle(api, outbox, config with { Registers = [Stands.Registers[0]] }));
         Assert.Equal("register_mismatch", fault.Code);
-    }
-
-    [Fact]
-    public async Task CollectionWaitsForAnAllowedMapping()
-    {
-        using var api = new ApiClient(Stands.Server);
-        var config = await Stands.Connect(api);
-        using var outbox = new Outbox(Stands.TemporaryPath("outbox.sqlite3"));
-        var fault = await Assert.ThrowsAsync<AgentFault>(() => Cycle(api, outbox, config, new FrontolReader(config.Database, false, false)));
+        fault = await Assert.ThrowsAsync<AgentFault>(() => Cycle(api, outbox, config, new FrontolReader(config.Database, false, false)));
         Assert.Equal("mapping_required", fault.Code);
+        Assert.Equal(0, (await Stands.Held(config.Binding!.SourceId)).GetProperty("applied").GetInt32());
     }
 
     [Fact]

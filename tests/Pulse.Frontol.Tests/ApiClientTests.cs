@@ -14,7 +14,10 @@ public class ApiClientTests
         var status = await api.Status(config.Binding!.AccessToken);
         Assert.Equal((1, "paired", Stands.Timezone), (status.ScopeVersion, status.Status, config.Binding.Timezone));
         Assert.Equal(Stands.Registers, status.Registers.Select(r => new Register(r.ExternalId, r.Name)));
-        config.Validate();
+        // The service reads the configuration the window saved (LocalFiles: Wire JSON under DPAPI).
+        var loaded = Wire.Parse<AgentConfiguration>(Wire.Serialize(config));
+        loaded.Validate();
+        Assert.Equal((config.Database, config.Binding, config.LocalIdentityNamespace), (loaded.Database, loaded.Binding, loaded.LocalIdentityNamespace));
     }
 
     [Fact]
