@@ -34,10 +34,13 @@ public class DatabaseSettingsTests
     {
         var entered = DatabaseSettings.ParseAddress(@"C:\ATOL\DB", "MAIN.GDB", "SYSDBA", "masterkey") with { Charset = "WIN1251" };
         Assert.Equal(("localhost", 3050, @"C:\ATOL\DB\MAIN.GDB"), (entered.Host, entered.Port, entered.Database));
-        // The window writes a saved connection back as {Host}/{Port}:{Database} and keeps the file field.
-        var reopened = DatabaseSettings.ParseAddress($"{entered.Host}/{entered.Port}:{entered.Database}", "MAIN.GDB", "SYSDBA", "masterkey") with { Charset = "WIN1251" };
-        Assert.Equal(entered, reopened);
-        Assert.Equal(entered.LocationIdentity(), reopened.LocationIdentity());
+        // The window writes a saved connection back as {Host}/{Port}:{Database} and the file name of Database (an alias itself) into the file field.
+        foreach (var saved in new[] { entered, DatabaseSettings.ParseAddress(@"shop/3050:D:\ATOL\DB", "FRONTOL.FDB", "SYSDBA", "masterkey"), DatabaseSettings.ParseAddress("shop", "frontol", "SYSDBA", "masterkey") })
+        {
+            var reopened = DatabaseSettings.ParseAddress($"{saved.Host}/{saved.Port}:{saved.Database}", saved.Database[(saved.Database.LastIndexOfAny(['\\', '/']) + 1)..], "SYSDBA", "masterkey") with { Charset = saved.Charset };
+            Assert.Equal(saved, reopened);
+            Assert.Equal(saved.LocationIdentity(), reopened.LocationIdentity());
+        }
         Assert.Equal(entered.LocationIdentity(), (entered with { Host = "LOCALHOST", Database = @"c:\atol\db\main.gdb", User = "OTHER", Password = "x", Charset = "UTF8" }).LocationIdentity());
         Assert.NotEqual(entered.LocationIdentity(), (entered with { Port = 3051 }).LocationIdentity());
         Assert.NotEqual(entered.LocationIdentity(), (entered with { Database = @"C:\ATOL\DB2\MAIN.GDB" }).LocationIdentity());

@@ -88,6 +88,7 @@ public sealed class SetupForm : Form
                 saved.ApplyConnectionCulture();
                 server.Text = saved.Server.AbsoluteUri;
                 address.Text = $"{saved.Database.Host}/{saved.Database.Port}:{saved.Database.Database}";
+                database.Text = saved.Database.Database[(saved.Database.Database.LastIndexOfAny(['\\', '/']) + 1)..];
                 user.Text = saved.Database.User; password.Text = saved.Database.Password; charset.SelectedItem = saved.Database.Charset; polling.SelectedItem = saved.PollSeconds; code.Text = saved.PendingActivation?.Code ?? "";
                 foreach (var configured in saved.Registers) registers.Items.Add(configured, true);
                 consent.Checked = saved.PilotMode;
