@@ -86,11 +86,13 @@ public class AgentEngineTests
         using var api = new ApiClient(Stands.Server);
         var config = await Stands.Connect(api);
         using var outbox = new Outbox(Stands.TemporaryPath("outbox.sqlite3"));
-        var fault = await Assert.ThrowsAsync<AgentFault>(() => Cycle(api, outbox, config with { Registers = [Stands.Registers[0]] }));
-        Assert.Equal("register_mismatch", fault.Code);
-        fault = await Assert.ThrowsAsync<AgentFault>(() => Cycle(api, outbox, config, new FrontolReader(config.Database, false, false)));
-        Assert.Equal("mapping_required", fault.Code);
+        var status = await Cycle(api, outbox, config with { Registers = [Stands.Registers[0]] });
+        Assert.Equal(("pairing_required", "register_mismatch"), (status.State, outbox.Suspended));
+        status = await Cycle(api, outbox, config, new FrontolReader(config.Database, false, false));
+        Assert.Equal(("pairing_required", "mapping_required"), (status.State, outbox.Suspended));
         Assert.Equal(0, (await Stands.Held(config.Binding!.SourceId)).GetProperty("applied").GetInt32());
+        // Each cycle starts unsuspended: once the cause is gone, the same outbox collects again.
+        Assert.Equal("working", (await Cycle(api, outbox, config)).State);
     }
 
     [Fact]

@@ -54,6 +54,10 @@ public class ApiClientTests
         await api.Disconnect(new Owned(1, binding.InstallationId, binding.SourceId, binding.WriteEpoch), binding.AccessToken);
         var fault = await Assert.ThrowsAsync<ApiFault>(() => api.Status(binding.AccessToken));
         Assert.Equal(("token_revoked", 401), (fault.Code, fault.Status));
+        // A refusal whose body is no JSON, as a gateway's page or an empty answer, keeps its status.
+        using var elsewhere = new ApiClient(new Uri(Stands.Server, "elsewhere/"));
+        fault = await Assert.ThrowsAsync<ApiFault>(() => elsewhere.Status(binding.AccessToken));
+        Assert.Equal(("invalid_response", 404), (fault.Code, fault.Status));
     }
 
     [Fact]

@@ -50,6 +50,7 @@ PRAGMA user_version=1;
     public void ClearRecovery() => Execute("DELETE FROM metadata WHERE key='recovery_id'");
     public string? Suspended { get; private set; }
     public void Suspend(string reason) => Suspended ??= reason;
+    public void ClearSuspension() => Suspended = null;
     public void Bind(Binding binding)
     {
         var current = $"{binding.SourceId}:{binding.InstallationId}:{binding.WriteEpoch}";

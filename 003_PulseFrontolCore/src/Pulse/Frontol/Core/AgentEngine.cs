@@ -14,6 +14,7 @@ public sealed class AgentEngine(ApiClient api, Outbox outbox, IReceiptReader rea
         var cpuAtStart = process.TotalProcessorTime;
         bool MappingReady(SourceStatus status) => reader.MappingVerified && status.MappingVerified || reader.PilotMappingSupported && status.PilotCollection;
         LocalStatus Status(string status, string code) => new(status, clock.GetUtcNow(), outbox.LastRead, outbox.LastUpload, outbox.PendingCount, outbox.ArchivedCount, outbox.StoredBytes, code, started.ElapsedMilliseconds, Environment.WorkingSet, Math.Clamp((process.TotalProcessorTime - cpuAtStart).TotalMilliseconds / Math.Max(1, started.Elapsed.TotalMilliseconds) / Environment.ProcessorCount * 100, 0, 100));
+        outbox.ClearSuspension();
         if (config.Binding is not { } binding)
         {
             outbox.Suspend("binding_required");
@@ -54,7 +55,9 @@ public sealed class AgentEngine(ApiClient api, Outbox outbox, IReceiptReader rea
                 outbox.Set("last_read", Wire.Serialize(clock.GetUtcNow()));
             }
         }
-        catch (ApiFault f) when (f.Code is "duplicate_submit_id" or "bad_request") { outbox.Suspend("recovery_required"); }
+        catch (ApiFault f) when (f.Code is "duplicate_submit_id" or "bad_request" or "recovery_required") { outbox.Suspend("recovery_required"); }
+        catch (AgentFault f) when (f.Code is "identity_mismatch" or "timezone_mismatch" or "register_mismatch" or "payload_too_large"
+            or "invalid_response" or "key_unavailable" or "endpoint_not_secure" or "mapping_required") { outbox.Suspend(f.Code); }
         var state = outbox.Suspended switch
         {
             "binding_required" or "identity_mismatch" or "timezone_mismatch" or "register_mismatch" or "payload_too_large"

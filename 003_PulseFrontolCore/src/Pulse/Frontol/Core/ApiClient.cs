@@ -45,8 +45,13 @@ public sealed class ApiClient : IDisposable
         using var response = await http.SendAsync(request, ct);
         var text = await response.Content.ReadAsStringAsync(ct);
         if (!response.IsSuccessStatusCode)
-            throw new ApiFault(Parse<Error>(text).Code, (int)response.StatusCode,
+        {
+            string code;
+            try { code = Parse<Error>(text).Code; }
+            catch (AgentFault fault) { code = fault.Code; }
+            throw new ApiFault(code, (int)response.StatusCode,
                 response.Headers.RetryAfter?.Delta ?? response.Headers.RetryAfter?.Date - DateTimeOffset.UtcNow);
+        }
         return text;
     }
 
