@@ -30,7 +30,8 @@ public static class Discovery
         {
             const string query = "SELECT ExecutablePath,CommandLine FROM Win32_Process WHERE Name='Frontol.exe' OR Name='FrontolAdmin.exe' OR Name='FrontolService.exe'";
             using var searcher = new System.Management.ManagementObjectSearcher(query);
-            foreach (System.Management.ManagementObject process in searcher.Get())
+            using var processes = searcher.Get();
+            foreach (System.Management.ManagementObject process in processes)
             using (process)
             {
                 if (process["ExecutablePath"] is string executable)

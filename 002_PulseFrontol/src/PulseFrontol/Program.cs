@@ -65,13 +65,17 @@ public sealed class AgentWorker : BackgroundService
                     FirebirdSql.Data.FirebirdClient.FbException => "database_unavailable",
                     _ => "collection_failed",
                 };
-                LocalFiles.Log(result);
                 LocalStatus? previous = null;
-                try { if (File.Exists(LocalFiles.StatusPath)) previous = Wire.Parse<LocalStatus>(File.ReadAllText(LocalFiles.StatusPath)); }
-                catch (Exception statusException) when (statusException is IOException or JsonException or AgentFault) { }
-                LocalFiles.Status(previous is { } p
-                    ? p with { State = "attention_required", LastSeen = DateTimeOffset.UtcNow, ErrorCode = result, QueueStateKnown = false }
-                    : new LocalStatus("attention_required", DateTimeOffset.UtcNow, null, null, 0, 0, 0, result, 0, Environment.WorkingSet, 0, false));
+                try
+                {
+                    LocalFiles.Log(result);
+                    try { if (File.Exists(LocalFiles.StatusPath)) previous = Wire.Parse<LocalStatus>(File.ReadAllText(LocalFiles.StatusPath)); }
+                    catch (Exception statusException) when (statusException is IOException or JsonException or AgentFault) { }
+                    LocalFiles.Status(previous is { } p
+                        ? p with { State = "attention_required", LastSeen = DateTimeOffset.UtcNow, ErrorCode = result, QueueStateKnown = false }
+                        : new LocalStatus("attention_required", DateTimeOffset.UtcNow, null, null, 0, 0, 0, result, 0, Environment.WorkingSet, 0, false));
+                }
+                catch (Exception) { /* The same storage fault that failed the cycle; the next cycle tries again. */ }
                 try
                 {
                     var config = LocalFiles.Load();
@@ -79,8 +83,8 @@ public sealed class AgentWorker : BackgroundService
                     {
                         using var reportingApi = new ApiClient(config.Server);
                         var reportedCode = result is "database_unavailable" or "unsupported_schema"
-                            or "outbox_limit" or "identity_mismatch"
-                            ? result : "unsupported_schema";
+                            or "outbox_limit" or "identity_mismatch" or "https_unavailable"
+                            ? result : "collection_failed";
                         await reportingApi.Heartbeat(
                             new Heartbeat(1, binding.InstallationId, binding.SourceId,
                                 binding.WriteEpoch, previous?.LastSuccessfulCollectionAt,

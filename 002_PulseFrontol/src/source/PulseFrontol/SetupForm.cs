@@ -291,15 +291,25 @@ public sealed class SetupForm : Form
     {
         var config = LocalFiles.Load() ?? throw new Core.AgentFault("pairing_required");
         var binding = config.Binding ?? throw new Core.AgentFault("pairing_required");
+        var serviceWasRunning = ServiceIsRunning();
         await StopService();
-        var pending = config.PendingRotation ?? new Core.Rotation(1, binding.InstallationId, binding.SourceId, binding.WriteEpoch, Guid.NewGuid(), Core.Wire.Nonce());
-        config = config with { PendingRotation = pending };
-        LocalFiles.Save(config);
-        using var api = new Core.ApiClient(config.Server);
-        var result = await api.Rotate(pending, binding.AccessToken, CancellationToken.None);
-        if (result.SourceId != binding.SourceId || result.InstallationId != binding.InstallationId || result.WriteEpoch != binding.WriteEpoch) throw new Core.AgentFault("identity_mismatch");
-        config = config with { Binding = binding with { AccessToken = result.AccessToken }, PendingRotation = null };
-        LocalFiles.Save(config); saved = config; StartService();
+        try
+        {
+            var pending = config.PendingRotation ?? new Core.Rotation(1, binding.InstallationId, binding.SourceId, binding.WriteEpoch, Guid.NewGuid(), Core.Wire.Nonce());
+            config = config with { PendingRotation = pending };
+            LocalFiles.Save(config);
+            using var api = new Core.ApiClient(config.Server);
+            var result = await api.Rotate(pending, binding.AccessToken, CancellationToken.None);
+            if (result.SourceId != binding.SourceId || result.InstallationId != binding.InstallationId || result.WriteEpoch != binding.WriteEpoch) throw new Core.AgentFault("identity_mismatch");
+            config = config with { Binding = binding with { AccessToken = result.AccessToken }, PendingRotation = null };
+            LocalFiles.Save(config); saved = config;
+        }
+        catch
+        {
+            if (serviceWasRunning) { try { StartService(); } catch { TryLog("service_resume_failed"); } }
+            throw;
+        }
+        StartService();
         status.Text = "Токен устройства заменён.";
     }
 
