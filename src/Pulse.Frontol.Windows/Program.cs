@@ -16,7 +16,7 @@ internal static class Program
         if (args.SequenceEqual(["--service"]))
         {
             var builder = Host.CreateApplicationBuilder();
-            builder.Services.AddWindowsService(options => options.ServiceName = "PulseFrontol");
+            builder.Services.AddWindowsService(options => options.ServiceName = LocalFiles.ServiceName);
             builder.Logging.ClearProviders();
             builder.Services.AddHostedService<AgentWorker>();
             builder.Build().Run();

@@ -341,7 +341,7 @@ public sealed class SetupForm : Form
         try { current = probeResult is not null && probed == Settings(); } catch (Core.AgentFault) { }
         Add("environment.json", Core.Wire.Serialize(new
         {
-            AgentVersion = "0.3.2", Profile = "frontol-6.28-fb2.1.7-pilot-v1", OsVersion = Environment.OSVersion.Version.ToString(),
+            AgentVersion = "0.3.2", Profile = Firebird.FrontolPilotMapping.Profile, OsVersion = Environment.OSVersion.Version.ToString(),
             Architecture = RuntimeInformation.ProcessArchitecture.ToString(), RuntimeVersion = Environment.Version.ToString(),
             EngineVersion = current ? probeResult?.EngineVersion : null, NetworkProtocol = current ? probeResult?.NetworkProtocol : null,
             ElapsedMilliseconds = current ? probeResult?.ElapsedMilliseconds : null, QueryCount = current ? probeResult?.QueryCount : null,
@@ -355,20 +355,20 @@ public sealed class SetupForm : Form
 
     private static async Task StopService()
     {
-        using var service = new System.ServiceProcess.ServiceController("PulseFrontol");
+        using var service = new System.ServiceProcess.ServiceController(LocalFiles.ServiceName);
         if (service.Status == System.ServiceProcess.ServiceControllerStatus.Stopped) return;
         service.Stop(); await Task.Run(() => service.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(45)));
     }
 
     private static bool ServiceIsRunning()
     {
-        using var service = new System.ServiceProcess.ServiceController("PulseFrontol");
+        using var service = new System.ServiceProcess.ServiceController(LocalFiles.ServiceName);
         return service.Status == System.ServiceProcess.ServiceControllerStatus.Running;
     }
 
     private static void StartService()
     {
-        using var service = new System.ServiceProcess.ServiceController("PulseFrontol");
+        using var service = new System.ServiceProcess.ServiceController(LocalFiles.ServiceName);
         if (service.Status == System.ServiceProcess.ServiceControllerStatus.Stopped) service.Start();
     }
 
