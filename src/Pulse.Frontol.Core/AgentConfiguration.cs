@@ -35,8 +35,8 @@ public record AgentConfiguration(
     {
         var physical = Database.LocationIdentity();
         if (!UsesLocalIdentity || LocalIdentityNamespace == Guid.Empty) return physical;
-        if (LocalIdentityNamespace is { } ordinal)
-            return Wire.Hash($"frontol-local-location-v2|{ordinal:D}|{physical}");
+        if (LocalIdentityNamespace is { } identityNamespace)
+            return Wire.Hash($"frontol-local-location-v2|{identityNamespace:D}|{physical}");
         if (Binding is not null || PendingActivation?.DatabaseIdentity == physical)
             return physical;
         throw new AgentFault("identity_not_prepared");

@@ -1,11 +1,8 @@
 using System.Diagnostics;
 
 namespace Pulse.Frontol.Core;
-public sealed class AgentEngine(ApiClient api, Outbox outbox, IReceiptReader reader, TimeProvider? time = null)
+public sealed class AgentEngine(ApiClient client, Outbox outbox, IReceiptReader reader, TimeProvider? time = null)
 {
-    ApiClient client = api;
-    Outbox outbox = outbox;
-    IReceiptReader reader = reader;
     readonly TimeProvider clock = time ?? TimeProvider.System;
     public async Task<LocalStatus> Cycle(AgentConfiguration config, CancellationToken ct)
     {
@@ -18,7 +15,7 @@ public sealed class AgentEngine(ApiClient api, Outbox outbox, IReceiptReader rea
         if (config.Binding is not { } binding)
         {
             outbox.Suspend("binding_required");
-            return Status(AgentStates.RecoveryRequired, "binding_required");
+            return Status(AgentStates.PairingRequired, "binding_required");
         }
         if (config.Paused) return Status("paused", "paused");
         outbox.Bind(binding);
@@ -61,13 +58,13 @@ public sealed class AgentEngine(ApiClient api, Outbox outbox, IReceiptReader rea
         var state = outbox.Suspended switch
         {
             "binding_required" or "identity_mismatch" or "timezone_mismatch" or "register_mismatch" or "payload_too_large"
-                or "invalid_response" or "key_unavailable" or "endpoint_not_secure" or "mapping_required" => AgentStates.RecoveryRequired,
+                or "invalid_response" or "key_unavailable" or "endpoint_not_secure" or "mapping_required" => AgentStates.PairingRequired,
             not null => outbox.Suspended,
-            _ when await Drain(binding, ct) => !reader.MappingVerified && !reader.PilotMappingSupported ? AgentStates.RecoveryRequired : AgentStates.Connected,
-            _ => AgentStates.Buffering
+            _ when await Drain(binding, ct) => !reader.MappingVerified && !reader.PilotMappingSupported ? AgentStates.PairingRequired : AgentStates.Working,
+            _ => AgentStates.Offline
         };
         outbox.Cleanup(clock.GetUtcNow());
-        return Status(state, state is AgentStates.Buffering or AgentStates.Connected ? null : state);
+        return Status(state, state is AgentStates.Offline or AgentStates.Working ? null : state);
     }
     void EnqueuePage(Binding binding, SourceStatus source, Receipt[] receipts, string purpose, bool force, string? key, string? checkpoint)
     {

@@ -102,7 +102,7 @@ public static class FrontolPilotMapping
         var items = new List<Item>();
         try
         {
-            foreach (var group in rows.GroupBy(o => (o.PositionId!, o.ProductCode!)))
+            foreach (var group in rows.GroupBy(o => (Position: o.PositionId!, Product: o.ProductCode!)))
             {
                 var lines = group.Where(o => o.Type is 1 or 11).ToArray();
                 if (lines.Length == 0)
@@ -115,9 +115,9 @@ public static class FrontolPilotMapping
                 {
                     var returned = operation.Type is 2 or 12;
                     var sign = returned ? 1 - doc.ChequeType!.Value : doc.ChequeType!.Value;
-                    var op = decimal.Parse(FrontolAmounts.Quantity(operation.Quantity ?? "", sign), System.Globalization.CultureInfo.InvariantCulture);
+                    var count = decimal.Parse(FrontolAmounts.Quantity(operation.Quantity ?? "", sign), System.Globalization.CultureInfo.InvariantCulture);
                     var money = decimal.Parse(FrontolAmounts.Document(operation.Amount ?? "", sign), System.Globalization.CultureInfo.InvariantCulture);
-                    quantity += returned ? -op : op;
+                    quantity += returned ? -count : count;
                     amount += returned ? -money : money;
                 }
                 if (quantity < 0 || amount < 0 || quantity == 0 && amount != 0)
@@ -126,12 +126,12 @@ public static class FrontolPilotMapping
                 }
                 if (quantity > 0)
                 {
-                    var products = catalog[group.Key.Item2].Select(product => (product.Name, product.Measure)).Distinct().ToArray();
+                    var products = catalog[group.Key.Product].Select(product => (product.Name, product.Measure)).Distinct().ToArray();
                     if (products.Length != 1 || products[0].Name is not { } name || string.IsNullOrWhiteSpace(name) || products[0].Measure is not int measure || measure < 0 || measure >= Units.Length)
                     {
                         return null;
                     }
-                    items.Add(new Item(lines[^1].Id.ToString(System.Globalization.CultureInfo.InvariantCulture), group.Key.Item2, name, Wire.Quantity(quantity.ToString("0.############################", System.Globalization.CultureInfo.InvariantCulture)), Units[measure], Wire.Money(amount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture))));
+                    items.Add(new Item(lines[^1].Id.ToString(System.Globalization.CultureInfo.InvariantCulture), group.Key.Product, name, Wire.Quantity(quantity.ToString("0.############################", System.Globalization.CultureInfo.InvariantCulture)), Units[measure], Wire.Money(amount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture))));
                 }
             }
             if (items.Count > 500 || items.Sum(i => decimal.Parse(i.Amount, System.Globalization.CultureInfo.InvariantCulture)) != decimal.Parse(total, System.Globalization.CultureInfo.InvariantCulture))

@@ -141,7 +141,7 @@ FROM DOCUMENT D WHERE D.ID>@cursor AND D.RMKID=@register AND D.CLOSEDATE>=@start
                 }
         }
         List<RawProduct> products = new();
-        var total = documents.Count > 0 ? 4 : 3;
+        var queries = documents.Count > 0 ? 4 : 3;
         var operationCodes = operations.Where(o => o.Type is 1 or 11 && o.ProductCode is not null).Select(o => o.ProductCode!).Distinct().ToArray();
         if (catalog && operationCodes.Length > 0)
         {
@@ -149,14 +149,14 @@ FROM DOCUMENT D WHERE D.ID>@cursor AND D.RMKID=@register AND D.CLOSEDATE>=@start
             foreach (var batch in CatalogCodeBatches(operationCodes))
             {
                 var parameters = batch.Select((_, index) => "@p" + index).ToArray();
-                using var products_command = Command(connection, tx, "SELECT FIRST 1001 S.CODE,S.NAME,S.MEASURE FROM SPRT S WHERE S.CODE IN (" + string.Join(',', parameters) + ") ORDER BY S.CODE,S.ID", batch.Select((code, index) => (parameters[index], (object)int.Parse(code, CultureInfo.InvariantCulture))).ToArray());
-                var page_products = new List<RawProduct>();
-                await using (var reader = await products_command.ExecuteReaderAsync(ct))
+                using var productsCommand = Command(connection, tx, "SELECT FIRST 1001 S.CODE,S.NAME,S.MEASURE FROM SPRT S WHERE S.CODE IN (" + string.Join(',', parameters) + ") ORDER BY S.CODE,S.ID", batch.Select((code, index) => (parameters[index], (object)int.Parse(code, CultureInfo.InvariantCulture))).ToArray());
+                var pageProducts = new List<RawProduct>();
+                await using (var reader = await productsCommand.ExecuteReaderAsync(ct))
                 {
                     while (await reader.ReadAsync(ct))
-                        page_products.Add(new(Text(reader, 0), Text(reader, 1), reader.IsDBNull(2) ? null : reader.GetInt32(2)));
-                    if (page_products.Count <= 1000) products.AddRange(page_products);
-                    total++;
+                        pageProducts.Add(new(Text(reader, 0), Text(reader, 1), reader.IsDBNull(2) ? null : reader.GetInt32(2)));
+                    if (pageProducts.Count <= 1000) products.AddRange(pageProducts);
+                    queries++;
                 }
             }
         }
@@ -176,7 +176,7 @@ FROM DOCUMENT D WHERE D.ID>@cursor AND D.RMKID=@register AND D.CLOSEDATE>=@start
                 {
                     while (await reader.ReadAsync(ct)) types.Add(new(Text(reader, 0), Text(reader, 1)));
                     if (types.Count <= 1000) paymentTypes.AddRange(types);
-                    total++;
+                    queries++;
                 }
             }
             }
@@ -190,7 +190,7 @@ FROM DOCUMENT D WHERE D.ID>@cursor AND D.RMKID=@register AND D.CLOSEDATE>=@start
         var docs = documents.ToArray();
         var ops = operations.ToArray();
         var next = documents.Count == 0 ? afterId : documents[^1].Id;
-        return (new RawPage(docs, ops, next, truncated, timer.ElapsedMilliseconds, total), products.ToArray(), paymentTypes.ToArray());
+        return (new RawPage(docs, ops, next, truncated, timer.ElapsedMilliseconds, queries), products.ToArray(), paymentTypes.ToArray());
     }
 
     private static string? Text(System.Data.Common.DbDataReader reader, int column) => reader.IsDBNull(column) ? null : Convert.ToString(reader.GetValue(column), CultureInfo.InvariantCulture)?.Trim();
