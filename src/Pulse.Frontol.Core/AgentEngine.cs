@@ -53,12 +53,11 @@ public sealed class AgentEngine(ApiClient client, Outbox outbox, IReceiptReader 
             }
         }
         catch (ApiFault f) when (f.Code is "duplicate_submit_id" or "bad_request" or "recovery_required") { outbox.Suspend("recovery_required"); }
-        catch (AgentFault f) when (f.Code is "identity_mismatch" or "timezone_mismatch" or "register_mismatch" or "payload_too_large"
-            or "invalid_response" or "key_unavailable" or "endpoint_not_secure" or "mapping_required") { outbox.Suspend(f.Code); }
+        catch (AgentFault f) when (RequiresPairing(f.Code)) { outbox.Suspend(f.Code); }
         var state = outbox.Suspended switch
         {
-            "binding_required" or "identity_mismatch" or "timezone_mismatch" or "register_mismatch" or "payload_too_large"
-                or "invalid_response" or "key_unavailable" or "endpoint_not_secure" or "mapping_required" => AgentStates.PairingRequired,
+            "binding_required" => AgentStates.PairingRequired,
+            { } code when RequiresPairing(code) => AgentStates.PairingRequired,
             not null => outbox.Suspended,
             _ when await Drain(binding, ct) => !reader.MappingVerified && !reader.PilotMappingSupported ? AgentStates.PairingRequired : AgentStates.Working,
             _ => AgentStates.Offline
@@ -93,6 +92,8 @@ public sealed class AgentEngine(ApiClient client, Outbox outbox, IReceiptReader 
         if (recovery is not null) outbox.ClearRecovery();
         return true;
     }
+    static bool RequiresPairing(string code) => code is "identity_mismatch" or "timezone_mismatch" or "register_mismatch" or "payload_too_large"
+        or "invalid_response" or "key_unavailable" or "endpoint_not_secure" or "mapping_required";
     static bool SameRegisters(RegisterStatus[] remote, Register[] local) => remote.Select(r => (r.ExternalId, r.Name)).Order().SequenceEqual(local.Select(r => (r.ExternalId, r.Name)).Order());
     static void ValidateOwned(SourceStatus source, Binding binding)
     {
